@@ -265,6 +265,7 @@ namespace CustomerUpdateUtility
 
                             if (connectedDevice.ProductId == 0)
                             {
+                                connectedDevice.HardwareVersion = (Alti2Device.HardwareVersions)(bootloaderMessage.hardwareRev[0] - 'A');
                                 switch(bootloaderMessage.productCode)
                                 {
                                     case "N":
