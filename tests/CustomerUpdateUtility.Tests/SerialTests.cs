@@ -44,7 +44,7 @@ namespace CustomerUpdateUtility.Tests
         }
 
         [Fact]
-        public void PutIntoBootloaderModeIdentifiesTheDeviceAndSendsTheEncryptedCommand()
+        public async Task PutIntoBootloaderModeIdentifiesTheDeviceAndSendsTheEncryptedCommand()
         {
             Task<bool> entering = Task.Run(() => device.Serial.PutIntoBootloaderMode());
 
@@ -53,7 +53,7 @@ namespace CustomerUpdateUtility.Tests
             device.Send(string.Join(" ", typeZero.Select(b => b.ToString("X2"))) + "\n");
             byte[] command = device.Read(32);
 
-            Assert.True(entering.Wait(SerialFixture.Timeout) && entering.Result);
+            Assert.True(await entering.WaitAsync(SerialFixture.Timeout));
             Assert.Equal("Juno", device.Serial.connectedDevice.DeviceName);
             Assert.Equal("A1234567", device.Serial.connectedDevice.SerialNumber);
             byte[] expected = new byte[32];
