@@ -222,7 +222,6 @@ namespace CustomerUpdateUtility
                     if (tokenized[0] == "1E")
                     {
                         // Type 0 info
-                        recievedTypeZero = true;
                         bootloaderReady = false;
                         byte[] parsedTypeZero = new byte[32];
 
@@ -231,6 +230,7 @@ namespace CustomerUpdateUtility
                             parsedTypeZero[i] = byte.Parse(tokenized[i], System.Globalization.NumberStyles.HexNumber);
                         }
                         connectedDevice.TypeZeroMessageRaw = parsedTypeZero;
+                        recievedTypeZero = true;
                     }
                     else
                     {
@@ -433,6 +433,11 @@ namespace CustomerUpdateUtility
                 {
                     GetType0();
                     Thread.Sleep(6000);
+                }
+                else
+                {
+                    // The device answered, but with a product this utility does not know
+                    throw new Exception("Unknown Device. Contact Support");
                 }
             }
 

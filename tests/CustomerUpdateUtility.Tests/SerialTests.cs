@@ -64,6 +64,21 @@ namespace CustomerUpdateUtility.Tests
         }
 
         [Fact]
+        public async Task PutIntoBootloaderModeAsksAgainAfterAGarbledTypeZeroAndFailsOnAnUnknownProduct()
+        {
+            Task<bool> entering = Task.Run(() => device.Serial.PutIntoBootloaderMode());
+
+            Assert.Equal(new byte[6], device.Read(6));
+            device.Send("1E Z0 00\n");
+            Assert.Equal(new byte[6], device.Read(6));
+            byte[] typeZero = Alti2DeviceTests.TypeZero(0x0A, 2);
+            device.Send(string.Join(" ", typeZero.Select(b => b.ToString("X2"))) + "\n");
+
+            Exception error = await Assert.ThrowsAsync<Exception>(() => entering.WaitAsync(SerialFixture.Timeout));
+            Assert.Equal("Unknown Device. Contact Support", error.Message);
+        }
+
+        [Fact]
         public void BootloaderBannerMakesTheDeviceReadyToProgram()
         {
             device.Send("1.3 0012345 CN\r\n");
