@@ -113,7 +113,7 @@ namespace CustomerUpdateUtility
             TypeZeroMessage.productId = TypeZeroMessageRaw[15];
             TypeZeroMessage.framConfig = TypeZeroMessageRaw[16];
 
-            TypeZeroMessage.checksum = System.Convert.ToString(TypeZeroMessageRaw[31]);
+            TypeZeroMessage.checksum = Convert.ToString(TypeZeroMessageRaw[31]);
 
             if (TypeZeroMessage.serialNumber != null)
                 SerialNumber = TypeZeroMessage.serialNumber;

@@ -374,7 +374,7 @@ namespace CustomerUpdateUtility
             {
                 // Slows down Tx
                 GetFirmware();
-                System.Threading.Tasks.Task.Delay(1000).Wait();
+                Task.Delay(1000).Wait();
                 // Interface drops bytes in xmit too fast
                 firmwareWrite(_firmware.FirmwareData);
             }
@@ -543,7 +543,7 @@ namespace CustomerUpdateUtility
 
             for (int i = 0; i < 4; i++)
             {
-                key[i] = System.BitConverter.ToUInt32(keyBytes, i * 4);
+                key[i] = BitConverter.ToUInt32(keyBytes, i * 4);
             }
 
             /* encrypt 32 chunks of 8 byte messages using TEA dont @ me please */
@@ -554,10 +554,10 @@ namespace CustomerUpdateUtility
                 UInt32 sum = 0;
 
                 UInt32[] msgChunk = new UInt32[2];
-                msgChunk[0] = System.BitConverter.ToUInt32(msg, l * 8); /* set up */
-                msgChunk[1] = System.BitConverter.ToUInt32(msg, l * 8 + 4);
+                msgChunk[0] = BitConverter.ToUInt32(msg, l * 8); /* set up */
+                msgChunk[1] = BitConverter.ToUInt32(msg, l * 8 + 4);
 
-                for (int i = 0; i < (long)rounds; i++)
+                for (int i = 0; i < rounds; i++)
                 { /* basic cycle start */
                     msgChunk[0] += (((msgChunk[1] << 4) ^ (msgChunk[1] >> 5)) + msgChunk[1])
                         ^ (sum + key[sum & 3]);
