@@ -263,7 +263,7 @@ namespace CustomerUpdateUtility
                             bootloaderMessage.hardwareRev = bootloaderMessage.flavorCode[0].ToString();
                             bootloaderMessage.productCode = bootloaderMessage.flavorCode[1].ToString();
 
-                            if (connectedDevice.ProductId == 0)
+                            if (connectedDevice.ProductId == Alti2Device.ProductIds.none)
                             {
                                 connectedDevice.HardwareVersion = (Alti2Device.HardwareVersions)(bootloaderMessage.hardwareRev[0] - 'A');
                                 switch(bootloaderMessage.productCode)
