@@ -417,11 +417,11 @@ namespace CustomerUpdateUtility
 
         public bool PutIntoBootloaderMode()
         {
-            //handles the application level requests to put campus2 device into bootlaoder
+            //handles the application level requests to put the connected device into bootlaoder
 
             if (!serialPort.IsOpen)
                 Connect();
-            // Send a couple of reset signals to elderex device
+            // Send a couple of reset signals to the connected device
             wakeDeviceDTR();
 
             // Wait to ensure we are dealing with the application
